@@ -14,7 +14,7 @@ internal static class HoverHintPatch
     /// <summary>
     /// The private shopItem flag is read through a field reference.
     /// </summary>
-    private static readonly AccessTools.FieldRef<ItemAttributes, bool> ShopItem =
+    internal static readonly AccessTools.FieldRef<ItemAttributes, bool> ShopItem =
         AccessTools.FieldRefAccess<ItemAttributes, bool>("shopItem");
 
     // ReSharper disable InconsistentNaming
