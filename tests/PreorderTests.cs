@@ -143,6 +143,8 @@ public class PreorderTests
         Assert.InRange(charged, 4, 6);
         Assert.Contains("% OFF!", Game.Shown);
         Host.Type("/po cancel");
+        // A new roll could only come out without a discount now.
+        Plugin.DiscountChancePercent.Value = 0;
         Host.Type("/po health");
         Assert.Equal(charged, 20 - Game.Money);
     }
