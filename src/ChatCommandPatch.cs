@@ -1,8 +1,5 @@
 using System;
-using ExitGames.Client.Photon;
 using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
 using TMPro;
 
 namespace ShopPreorder;

@@ -1,5 +1,4 @@
 using ExitGames.Client.Photon;
-using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;

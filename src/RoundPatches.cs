@@ -1,9 +1,6 @@
 using System.Linq;
 using System.Reflection;
-using ExitGames.Client.Photon;
 using HarmonyLib;
-using Photon.Pun;
-using UnityEngine;
 
 namespace ShopPreorder;
 
