@@ -56,7 +56,7 @@ internal static class ShopPopulatePatch
         }
 
         // Sometimes the shopkeeper mixes up the order.
-        var item2 = item;
+        var deliveredItem = item;
         var confused = false;
         // Range(0, 100) returns 0 to 99, so 0 never swaps the item, 100 always does, and 25 swaps
         // on 25 of 100 values.
@@ -66,7 +66,7 @@ internal static class ShopPopulatePatch
             // When no replacement is found, the ordered item is delivered.
             if (ringer)
             {
-                item2 = ringer;
+                deliveredItem = ringer;
                 confused = true;
             }
         }
@@ -74,7 +74,7 @@ internal static class ShopPopulatePatch
         // A spot with the same volume is preferred; otherwise any spot is used and its volume is
         // changed below.
         var free = shop.itemVolumes.FirstOrDefault(
-            v => v && v.itemVolume == item2.itemVolume) ?? shop.itemVolumes.FirstOrDefault(v => v);
+            v => v && v.itemVolume == deliveredItem.itemVolume) ?? shop.itemVolumes.FirstOrDefault(v => v);
         if (!free)
         {
             Plugin.Log.LogWarning("No free shelf spot for the preorder - it will try again next shop.");
@@ -83,15 +83,15 @@ internal static class ShopPopulatePatch
 
         // The spot takes the item's volume so the item fits there; FreeItemPatch
         // zeroes its price once it has spawned.
-        free.itemVolume = item2.itemVolume;
+        free.itemVolume = deliveredItem.itemVolume;
 
         // Set before spawning; FreeItemPatch matches this item within 2 units of this position.
-        Delivery.ExpectedItem = item2;
+        Delivery.ExpectedItem = deliveredItem;
         Delivery.ExpectedPosition = free.transform.position;
         Delivery.Waiting = true;
 
         // Argument order must match SpawnShopItem's parameters.
-        var spawnParams = new object[] { free, new List<Item> { item2 }, 0, false, spawns };
+        var spawnParams = new object[] { free, new List<Item> { deliveredItem }, 0, false, spawns };
         if (!(bool)SpawnShopItem.Invoke(pun, spawnParams))
         {
             // The preorder stays stored after a failed spawn, so the next shop tries again.
@@ -109,10 +109,10 @@ internal static class ShopPopulatePatch
         ShopState.HostRefreshAndBroadcast();
 
         var ordered = Preorders.DisplayName(item);
-        var delivered = Preorders.DisplayName(item2);
+        var delivered = Preorders.DisplayName(deliveredItem);
         Plugin.Log.LogInfo(confused
-            ? $"Delivered {item2.name} instead of {item.name} (shopkeeper confused)."
-            : $"Delivered preordered {item2.name}.");
+            ? $"Delivered {deliveredItem.name} instead of {item.name} (shopkeeper confused)."
+            : $"Delivered preordered {deliveredItem.name}.");
         if (confused)
             Plugin.AnnounceToAllLater(8f, "!THE SHOPKEEPER GOT CONFUSED", $"{pending.OrderedBy} ordered {ordered}... but got {delivered}. It's free, at least!");
         else
