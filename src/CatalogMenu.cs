@@ -69,22 +69,21 @@ internal static class CatalogMenu
         if (info.HasPending)
         {
             // Only mention cancelling when it is allowed.
-            if (info.CanCancel) AddLabel(_page, $"<size=70%>Cancel it to pick something else.</size>");
+            if (info.CanCancel) AddLabel(_page, "<size=70%>Cancel it to pick something else.</size>");
             _page.OpenPage(false);
             return;
         }
 
         if (info.Keys.Count == 0)
         {
-            AddLabel(_page, $"<size=70%>Everything is already on the shelves!</size>");
+            AddLabel(_page, "<size=70%>Everything is already on the shelves!</size>");
             _page.OpenPage(false);
             return;
         }
 
         // The category slider filters the items below it.
-        System.Action<string> onCategory = ShowCategory;
         _page.AddElementToScrollView(scroll => MenuAPI.CreateREPOSlider(
-            "Category", "", onCategory, scroll, CatalogInfo.Categories, CatalogInfo.Categories[0]).rectTransform);
+            "Category", "", ShowCategory, scroll, CatalogInfo.Categories, CatalogInfo.Categories[0]).rectTransform);
         _page.AddElementToScrollView(scroll => MenuAPI.CreateREPOSpacer(scroll, default, new Vector2(0, 10)).rectTransform);
 
         // Keys, Names, Prices and CategoryIds are parallel lists read by the same index and must
