@@ -155,7 +155,7 @@ internal static class CatalogMenu
 
         MenuAPI.OpenPopup(
             "Preorder?",
-            new Color(1f, 0.8f, 0.1f),
+            Plugin.Gold,
             $"Preorder <b>{name}</b> for <b>${price}K</b>?\n" +
             "It will be waiting on a shelf in the next shop.\n" +
             "<size=80%>The shopkeeper might even give you a discount...</size>",

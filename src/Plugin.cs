@@ -54,7 +54,7 @@ public class Plugin : BaseUnityPlugin
     private static readonly AccessTools.FieldRef<MenuManager, MenuPage> CurrentMenuPage =
         AccessTools.FieldRefAccess<MenuManager, MenuPage>("currentMenuPage");
 
-    private static readonly Color Gold = new(1f, 0.8f, 0.1f);
+    internal static readonly Color Gold = new(1f, 0.8f, 0.1f);
 
     /// <summary>
     /// Holds the running batch so a new one can stop it. Only one batch plays at a time.
